@@ -1,0 +1,14 @@
+namespace Ixtarex.Sequences
+{
+    public enum ConnectionType
+    {
+        Input = 0,
+        Output = 1,
+        EventOutput = 2,
+        Parameter = 3,
+        Info = 4,
+        Result = 5,
+    }
+
+    public delegate void ConnectionEventHandler(object sender, ConnectionEventArgs e);
+}

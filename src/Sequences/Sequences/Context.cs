@@ -1,0 +1,6 @@
+using Ixtarex.Util;
+
+namespace Ixtarex.Sequences
+{
+    public delegate void ContextEventHandler(object sender, ContextEventArg e);
+}

@@ -1,0 +1,4 @@
+namespace Ixtarex.Sequences
+{
+	public delegate void EventTriggeredEventHandler(object sender, EventTriggeredEventArgs e);
+}

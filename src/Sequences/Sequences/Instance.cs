@@ -1,0 +1,4 @@
+namespace Ixtarex.Sequences
+{
+    public delegate void InstanceEventHandler(object sender, InstanceEventArgs e);
+}

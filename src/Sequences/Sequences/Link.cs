@@ -1,0 +1,4 @@
+namespace Ixtarex.Sequences
+{
+    public delegate void LinkEventHandler(object sender, LinkEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Ixtarex.Sequences
+{
+    public delegate void PropertyChangedEventHandler(object sender, PropertyChangedEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Ixtarex.Sequences
+{
+    public delegate void SubStateMachineDelegate(object sender, SubStateMachineEventArgs e);
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Ixtarex.Sequences
+{
+    public interface OperatorToken : Token
+    {
+        ValueToken Eval(ValueToken left, ValueToken right);
+
+        OperatorType Type { get; }
+        int Priority { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using Ixtarex.Util;
+
+namespace Ixtarex.Sequences
+{
+    public interface ValueToken : Token
+    {
+        object Value { get; }
+    }
+}
