@@ -19,4 +19,14 @@ namespace Ixtarex.Sequences
     }
 
     public delegate void BlockEventHandler(object sender, BlockEventArgs e);
+
+    public class BlockEventArgs : EventArgs
+    {
+        public BlockEventArgs(Block block)
+        {
+            Block = block;
+        }
+
+        public Block Block { get; private set; }
+    }
 }

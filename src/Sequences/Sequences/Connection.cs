@@ -11,4 +11,14 @@ namespace Ixtarex.Sequences
     }
 
     public delegate void ConnectionEventHandler(object sender, ConnectionEventArgs e);
+
+    public class ConnectionEventArgs : System.EventArgs
+    {
+        public ConnectionEventArgs(Connection connection)
+        {
+            Connection = connection;
+        }
+
+        public Connection Connection { get; private set; }
+    }
 }

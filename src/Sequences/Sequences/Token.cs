@@ -2,6 +2,10 @@ using System;
 
 namespace Ixtarex.Sequences
 {
+    public interface Token
+    {
+    }
+
     public interface OperatorToken : Token
     {
         ValueToken Eval(ValueToken left, ValueToken right);
