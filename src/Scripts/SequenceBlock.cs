@@ -198,6 +198,7 @@ namespace Ixtarex.Sequences
         /// </summary>
         protected virtual void OnChanged()
         {
+            if (!DisableOnChangeEvent && Changed != null) Changed(this, EventArgs.Empty);
         }
 
         private void styles_Changed(object sender, EventArgs e)
