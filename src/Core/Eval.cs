@@ -141,7 +141,7 @@ namespace Ixtarex.Sequences
 						if (((OperatorToken)operatorToken).Type == OperatorType.Logical)
 						{
 							Token lastToken = tokenList.ElementAtOrDefault(tokenList.Count - 1);
-							if (lastToken is OperatorToken && ((OperatorToken)lastToken).Type != OperatorType.Logical)
+							if (lastToken is OperatorToken && ((OperatorToken)lastToken).Type == OperatorType.Decimal)
 							{
 								throw new Ixtarex.Sequences.EvalException(ErrLogicalWithNumerical, parser.Position);
 
