@@ -171,7 +171,7 @@ namespace Ixtarex.Sequences
 
         private static string GetSequenceFolderLocation(string file)
         {
-            int index = file.LastIndexOf("\\Sequences\\");
+            int index = file.Replace('/', '\\').LastIndexOf("\\Sequences\\");
 
             if (index != -1)
             {
