@@ -14,7 +14,7 @@ namespace Ixtarex.Sequences.Tests
             Sequence sequence = SequenceLoader.FromString(
                 "<Sequence><Blocks>" +
                 "<Event Id='1' EventName='Tick' />" +
-                "<Expression Id='2' ExpressionString='a + 1' />" +
+                "<Expression Id='2'><ExpressionString>a + 1</ExpressionString></Expression>" +
                 "<Variable Id='3' VariableName='a' InitialValue='4' />" +
                 "</Blocks><Links>" +
                 "<Link Source='1.out' Target='2.in' />" +
