@@ -106,9 +106,9 @@ namespace Ixtarex.Sequences
             if (States.Contains(','))
             {
                 //retrigger to clean states
-                this.Changed -= EventBlock_Changed;
+                DisableOnChangeEvent = true;
                 States = States;
-                this.Changed += EventBlock_Changed;
+                DisableOnChangeEvent = false;
             }
 
             this.Text = EventName.Value;
