@@ -42,6 +42,22 @@ namespace Ixtarex.Sequences.Tests
         }
 
         [Fact]
+        public void EventBlockRunsOnlyInItsStates()
+        {
+            Door door = new Door();
+            SequenceComponent component = Helpers.Hero(door);
+            Run(component,
+                "<Event Id='1' SenderClassName='" + DoorClass + "' EventName='Knocked' States='Open, Ajar' /><ChangeState Id='2' State='Shut' />",
+                "<Link Source='1.out' Target='2.in' />");
+
+            door.Knock(1);
+            Assert.Equal("", component.State);
+            component.StateMachine.ChangeState("Ajar");
+            door.Knock(1);
+            Assert.Equal("Shut", component.State);
+        }
+
+        [Fact]
         public void WaitTimeStaysPendingUntilItsTimeHasPassed()
         {
             SequenceComponent component = Helpers.Hero(new Door());
