@@ -181,6 +181,8 @@ namespace Ixtarex.Sequences.Tests
             Assert.Throws<SequenceException>(() => noGameObject.Init(component));
 
             EventBlock noEvent = new EventBlock { SenderClassName = "Ixtarex.Sequences.Tests.Door", EventName = "Slammed" };
+            noEvent.Init();
+            noEvent.Init(component);
             Assert.Throws<SequenceException>(() => noEvent.Bind(component));
         }
     }

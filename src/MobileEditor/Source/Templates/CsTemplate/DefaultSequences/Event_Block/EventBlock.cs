@@ -174,7 +174,7 @@ namespace Ixtarex.Sequences
         {
             
 
-            if(context == null || senderType == null )
+            if(context == null || senderType == null || eventInfo == null)
             {
                 return;
             }
