@@ -104,7 +104,8 @@ namespace Ixtarex.Sequences
             Block block;
             if (Simple)
             {
-                block = new SimpleBlock(Name);
+                SequenceBlockAttribute blockAttribute = (SequenceBlockAttribute)BlockType.GetCustomAttributes(typeof(SequenceBlockAttribute), true).First();
+                block = new SimpleBlock(blockAttribute.Name ?? Name);
             }
             else
             {

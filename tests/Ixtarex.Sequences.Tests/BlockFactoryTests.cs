@@ -34,6 +34,25 @@ namespace Ixtarex.Sequences.Tests
         public int Total { get; set; }
     }
 
+    public enum Parity
+    {
+        Even,
+        Odd
+    }
+
+    [SequenceBlock("Parity", "Test")]
+    public class ParityCheck
+    {
+        [BlockEntry]
+        public Parity Check()
+        {
+            return Number % 2 == 0 ? Parity.Even : Parity.Odd;
+        }
+
+        [BlockParameter]
+        public int Number { get; set; }
+    }
+
     public class NoEntry
     {
         public void Add()
@@ -125,6 +144,18 @@ namespace Ixtarex.Sequences.Tests
             Assert.Equal(4, component.GetVariable("total"));
             Assert.Equal("Low", counter.Run(counter.GetConnection("Reset"), component).NextConnection.Name);
             Assert.Equal(0, component.GetVariable("total"));
+        }
+
+        [Fact]
+        public void SimpleBlockNamedOtherwiseThanItsClassIsMadeByItsElementName()
+        {
+            SequenceComponent component = Helpers.Hero(new Door());
+            Sequence sequence = SequenceLoader.FromString(Helpers.Xml(
+                "<ParityCheck Id='1' /><Constant Id='2' ConstantValue='3' />", "<Link Source='2.get' Target='1.Number' />"), component);
+            SimpleBlock parity = sequence.Blocks.OfType<SimpleBlock>().Single();
+
+            Assert.Equal(new[] { "Even", "Odd" }, parity.Connections.Where(c => c.Type == ConnectionType.Output).Select(c => c.Name));
+            Assert.Equal("Odd", parity.Run(parity.GetConnection("Check"), component).NextConnection.Name);
         }
 
         [Theory]
