@@ -215,9 +215,16 @@ namespace Ixtarex.Sequences
 					}
 
 					//--**Try to parse it all out **--
+					int symbolPos = parser.Position;
 					token = ParseSymbolToken(parser);
 
 					parser.MovePastWhitespace();
+
+					//--**A symbol followed by an open parenthesis is a function call **--
+					if (parser.Peek() == '(')
+					{
+						token = new DecimalToken(EvaluateFunction(parser, ((VariableToken)token).Name, symbolPos));
+					}
 
 					//--**Add the token to the output list **--
 					tokenList.Add(token);

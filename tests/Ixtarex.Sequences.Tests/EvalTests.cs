@@ -59,6 +59,25 @@ namespace Ixtarex.Sequences.Tests
             Assert.Equal("Cannot mixt logical operator and numerical operator (column 8)", exception.Message);
         }
 
+        [Fact]
+        public void FunctionCallsAreAnsweredByProcessFunction()
+        {
+            Eval eval = WithSymbols(Symbols);
+            eval.ProcessFunction += (s, e) =>
+            {
+                if (e.Parameters.Count != 2)
+                {
+                    e.Status = FunctionStatus.WrongParameterCount;
+                    return;
+                }
+                e.Result = (float)e.Parameters[0] * (float)e.Parameters[1];
+            };
+
+            Assert.Equal(17f, eval.Execute("1 + mul(a + 1, (2)) * 2", null));
+            Assert.Equal(true, eval.Execute("mul (2, 3) > a", null));
+            Assert.Equal("Wrong number of function parameters (column 5)", Assert.Throws<EvalException>(() => eval.Execute("a + mul(1)", null)).Message);
+        }
+
         [Theory]
         [InlineData("1 +", "Operand expected (column 4)")]
         [InlineData("(1 + 2", "Closing parenthesis expected (column 7)")]
@@ -69,6 +88,7 @@ namespace Ixtarex.Sequences.Tests
         [InlineData("# 1", "Unexpected character encountered \"#\" (column 1)")]
         [InlineData("- * 2", "Operand expected (column 3)")]
         [InlineData("x + 1", "Undefined symbol \"x\" (column 1)")]
+        [InlineData("1 + half(2)", "Undefined function \"half\" (column 5)")]
         public void MalformedExpressionsThrowEvalExceptionWithTheColumn(string expression, string message)
         {
             Assert.Equal(message, Assert.Throws<EvalException>(() => new Eval().Execute(expression, null)).Message);
