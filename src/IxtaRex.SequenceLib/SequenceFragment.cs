@@ -41,7 +41,7 @@ namespace Ixtarex.Sequences
         public void RemoveBlocks(IEnumerable<Block> blocksToRemove)
         {
             this.links.RemoveAll(l =>
-                    blocksToRemove.Contains(l.Source.Block));
+                    blocksToRemove.Contains(l.Source.Block) || blocksToRemove.Contains(l.Target.Block));
 
             this.blocks.RemoveAll(b =>
                     blocksToRemove.Contains(b));

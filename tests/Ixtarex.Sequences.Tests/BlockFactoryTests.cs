@@ -31,7 +31,7 @@ namespace Ixtarex.Sequences.Tests
         public int Step { get; set; }
 
         [BlockResult]
-        public int Total { get; set; }
+        public int Total { get; private set; }
     }
 
     public enum Parity

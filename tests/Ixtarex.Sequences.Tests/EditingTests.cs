@@ -64,6 +64,16 @@ namespace Ixtarex.Sequences.Tests
         }
 
         [Fact]
+        public void RenamingAParameterRenamesOnlyThatSymbol()
+        {
+            ExpressionBlock expression = new ExpressionBlock { ExpressionString = "a + ab" };
+            expression.RenameParam("a", "x");
+
+            Assert.Equal("x + ab", expression.ExpressionString);
+            Assert.Equal(new[] { "x", "ab" }, expression.GetParameterConnections().Select(c => c.Name));
+        }
+
+        [Fact]
         public void StateBlocksAndFragments()
         {
             Sequence sequence = new Sequence("");
@@ -88,8 +98,8 @@ namespace Ixtarex.Sequences.Tests
             SequenceFragment fragment = sequence.GetGlobalFragment();
             Assert.Equal(4, fragment.Blocks.Count());
             Assert.Equal(new[] { toWalk, toStop }, fragment.Links);
-            fragment.RemoveBlocks(new[] { walk });
-            Assert.Equal(new[] { toWalk }, fragment.Links);
+            fragment.RemoveBlocks(new[] { walk, walkCopy });
+            Assert.Empty(fragment.Links);
 
             SequenceFragment part = new SequenceFragment(new Block[] { entry, walkCopy, stop }, sequence.Links);
             part.RemoveDanglingLinks();

@@ -29,6 +29,7 @@ namespace Ixtarex.Sequences.Tests
             Assert.Equal(-1f, eval.Execute("-a + Door:Width * f", null));
             Assert.Equal(false, eval.Execute("!b", null));
             Assert.Equal(true, eval.Execute("s == t", null));
+            Assert.Equal(false, eval.Execute("s != t", null));
             Assert.Equal(true, eval.Execute("a != 2", null));
         }
 

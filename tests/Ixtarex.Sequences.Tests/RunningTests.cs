@@ -109,11 +109,11 @@ namespace Ixtarex.Sequences.Tests
                 "<Link Source='1.out' Target='2.in' /><Link Source='3.get' Target='2.coats' />" +
                 "<Link Source='4.get' Target='2.target' /><Link Source='2.result' Target='5.set' />" +
                 "<Link Source='2.out' Target='6.in' /><Link Source='6.closed' Target='8.in' />" +
-                "<Link Source='6.closed_Int32' Target='7.set' />");
+                "<Link Source='6.closed_Int32' Target='7.set' /><Link Source='3.get' Target='6.by' />");
 
             Assert.Equal(3, door.Height);
             Assert.Equal(6, component.GetVariable("paint"));
-            Assert.Equal(7, component.GetVariable("closed", VariableContext.Global));
+            Assert.Equal(10, component.GetVariable("closed", VariableContext.Global));
             Assert.Equal("Closed", component.State);
         }
 
@@ -122,7 +122,7 @@ namespace Ixtarex.Sequences.Tests
         {
             Door door = new Door { Width = 3 };
             SequenceComponent component = Helpers.Hero(door);
-            Run(component,
+            Sequence sequence = Run(component,
                 Start +
                 "<GetProperty Id='2' ClassName='" + DoorClass + "' PropertyName='Width' />" +
                 "<Property Id='3' ClassName='" + DoorClass + "' PropertyName='Height' />" +
@@ -133,6 +133,7 @@ namespace Ixtarex.Sequences.Tests
 
             Assert.Equal(3, door.Height);
             Assert.Equal(5, door.Width);
+            Assert.Equal(typeof(int), sequence.Blocks.OfType<PropertyBlock>().Single().DataType);
         }
 
         [Fact]
@@ -167,6 +168,9 @@ namespace Ixtarex.Sequences.Tests
             Assert.Same(notScriptable, exception.Block);
             MethodBlock noInstance = new MethodBlock { ClassName = "Ixtarex.Sequences.Tests.Door", MethodName = "Paint" };
             Assert.Contains("Instance", Assert.Throws<SequenceException>(() => noInstance.Init(bare)).Message);
+            MethodBlock staticMethod = new MethodBlock { ClassName = "Ixtarex.Sequences.Tests.Door", MethodName = "Count" };
+            staticMethod.Init(bare);
+            Assert.Same(staticMethod.OutConnection, staticMethod.Run(staticMethod.InConnection, bare).NextConnection);
 
             PropertyBlock noObject = new PropertyBlock { ClassName = "Ixtarex.Sequences.Tests.Door", PropertyName = "Width" };
             Assert.StartsWith("Object", Assert.Throws<SequenceException>(() => noObject.Init(bare)).Message);

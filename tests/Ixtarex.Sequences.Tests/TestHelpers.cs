@@ -39,9 +39,14 @@ namespace Ixtarex.Sequences.Tests
         }
 
         [Scriptable]
-        public void Close(MethodBlock.EventOut<int> closed)
+        public void Close(MethodBlock.EventOut<int> closed, int by)
         {
-            closed.Trigger(Width);
+            closed.Trigger(Width + by);
+        }
+
+        [Scriptable]
+        public static void Count()
+        {
         }
 
         public void Hidden()

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace Ixtarex.Sequences.Tests
@@ -36,6 +37,8 @@ namespace Ixtarex.Sequences.Tests
             }
             Assert.Equal(VariableContext.Fiber, variable.Context);
             Assert.Equal("7", variable.VariableName);
+            Assert.Equal("7", variable.Properties.First(p => p.Name == "VariableName").Evaluate(null));
+            Assert.Equal("", new SequenceProperty(typeof(string), "s").ToString());
 
             Connection parameter = new Connection("time", variable, ConnectionType.Parameter, typeof(float));
             SequenceProperty<float> time = new SequenceProperty<float>("time", parameter) { ImmediateValue = 1.5f, UseConnection = false };

@@ -223,7 +223,7 @@ namespace Ixtarex.Sequences
                 throw new SequenceException(this, "Method " + MethodName + " doesn't exist in " + classType.FullName);
             }
             instance = context.GetScriptOwner().GetGameObjectComponent(InstanceName.Value, classType.FullName);
-            if (instance == null)
+            if (instance == null && !method.IsStatic)
             {
                 throw new SequenceException(this, "Instance " + InstanceName.Value + " doesn't exist in " + classType.FullName);
             }
@@ -345,10 +345,11 @@ namespace Ixtarex.Sequences
         public override RunResult Run(Connection input, IScriptContext context)
         {
             object[] inValues = new object[numParametersMethodCalled];
-            int i = 0;
+            ParameterInfo[] methodParameters = method.GetParameters();
 
             foreach (var conn in parameterConnections)
             {
+                int i = Array.FindIndex(methodParameters, p => p.Name == conn.Name);
                 var inValue = conn.GetValue(context);
                 if (inValue == null)
                 {
@@ -359,11 +360,11 @@ namespace Ixtarex.Sequences
                 {
                     inValues[i] = inValue;
                 }
-                ++i;
             }
 
             foreach (var conn in Connections.Where(c => c.Type == ConnectionType.EventOutput))
             {
+                int i = Array.FindIndex(methodParameters, p => p.Name == conn.Name);
                 EventOut eventOut = null;
                 if(!eventOutResultConn.ContainsKey(conn))
                 {
@@ -378,7 +379,6 @@ namespace Ixtarex.Sequences
                 {
                     eventOut.EventTriggered += context.scriptContext_EventTriggered;
                 }
-                ++i;
             }
 
             var inst = method.Invoke(instance, inValues);

@@ -111,9 +111,9 @@ namespace Ixtarex.Sequences
         {
             get
             {
-                if (obj != null)
+                if (property != null)
                 {
-                    return obj.GetType();
+                    return property.PropertyType;
                 }
                 return typeof(object);
             }

@@ -65,7 +65,7 @@ namespace Ixtarex.Sequences
             {
                 return Connection.GetValue(context);
             }
-            return immediateValue;
+            return ImmediateValue;
         }
         public bool UseConnection { get; set; }
 
@@ -78,7 +78,7 @@ namespace Ixtarex.Sequences
 
         public override string ToString()
         {
-            return ImmediateValue.ToString();
+            return Convert.ToString(ImmediateValue);
         }
 
         public static object ParseAs(Type type, string str)

@@ -326,8 +326,8 @@ namespace Ixtarex.Sequences
 
                 if (parameterAttrib != null)
                 {
-                    bool isStatic = (property.CanRead && property.GetGetMethod().IsStatic) ||
-                        (property.CanWrite && property.GetSetMethod().IsStatic);
+                    bool isStatic = (property.CanRead && property.GetGetMethod(true).IsStatic) ||
+                        (property.CanWrite && property.GetSetMethod(true).IsStatic);
                     if (!isStatic)
                     {
                         this.NeedInstance = true;
@@ -337,8 +337,8 @@ namespace Ixtarex.Sequences
 
                 if (resultAttrib != null)
                 {
-                    bool isStatic = (property.CanRead && property.GetGetMethod().IsStatic) ||
-                        (property.CanWrite && property.GetSetMethod().IsStatic);
+                    bool isStatic = (property.CanRead && property.GetGetMethod(true).IsStatic) ||
+                        (property.CanWrite && property.GetSetMethod(true).IsStatic);
                     if (!isStatic)
                     {
                         this.NeedInstance = true;

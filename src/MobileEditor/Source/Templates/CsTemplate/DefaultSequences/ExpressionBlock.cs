@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Ixtarex.Sequences
 {
@@ -81,7 +82,7 @@ namespace Ixtarex.Sequences
         public void RenameParam(string paramName, string newParamName)
         {
             this.Changed -= ExpressionBlock_Changed;
-            this.ExpressionString = this.ExpressionString.Replace(paramName, newParamName);
+            this.ExpressionString = Regex.Replace(this.ExpressionString, @"(?<![\w.:])" + Regex.Escape(paramName) + @"(?![\w.:])", newParamName);
 
             Connection c = this.Connections.FirstOrDefault(delegate(Connection c1) { return c1.Name == paramName; });
             c.Name = newParamName;

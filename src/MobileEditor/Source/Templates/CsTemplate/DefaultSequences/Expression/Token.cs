@@ -364,7 +364,7 @@ namespace Ixtarex.Sequences
 
         public ValueToken Eval(ValueToken left, ValueToken right)
         {
-            return new BoolToken(!((float)((DecimalToken)left).Value == (float)((DecimalToken)right).Value));
+            return new BoolToken(!(bool)((BoolToken)new OperatorEQ().Eval(left, right)).Value);
         }
 
         public OperatorType Type { get; private set; }
