@@ -89,8 +89,6 @@ namespace Ixtarex.Sequences
             if (InitializationList == null)
                 return;
 
-            var props = block.Properties; // Make sure it's initialized
-
             block.DisableOnChangeEvent = true;
             foreach (var property in InitializationList)
             {

@@ -57,7 +57,7 @@ namespace Ixtarex.Sequences
 			Stack<Token> stack = new Stack<Token>();
 
 			State state = State.None; //--**The state of the tokenizer **--
-			int ParenCount = 0; //--**To match amount of opening and closing brackets when parsing parameters for functions **--
+			int parenCount = 0; //--**To match amount of opening and closing brackets when parsing parameters for functions **--
 
 			//--**Loop through all characters in input **--
 			Token token;
@@ -80,7 +80,7 @@ namespace Ixtarex.Sequences
 					//--**Validate state **--
 					if (state == State.Operand)
 					{
-						throw new Ixtarex.Sequences.EvalException(ErrOperatorExpected, parser.Position);
+						throw new EvalException(ErrOperatorExpected, parser.Position);
 					}
 
 					//--**Update state **--
@@ -93,20 +93,20 @@ namespace Ixtarex.Sequences
 					stack.Push(new GenericToken(parser.Peek().ToString()));
 
 					//--**Increment the total number of open parenthesis we've encountered **--
-					ParenCount++;
+					parenCount++;
 				}
 				else if (parser.Peek() == ')')
 				{
 					//--**Validate state **--
 					if (state != State.Operand)
 					{
-						throw new Ixtarex.Sequences.EvalException(ErrOperandExpected, parser.Position);
+						throw new EvalException(ErrOperandExpected, parser.Position);
 					}
 
 					//--**Validate that there are open parenthesis that match **--
-					if (ParenCount == 0)
+					if (parenCount == 0)
 					{
-						throw new Ixtarex.Sequences.EvalException(ErrUnmatchedClosingParen, parser.Position);
+						throw new EvalException(ErrUnmatchedClosingParen, parser.Position);
 					}
 
 					//--**Pop them all off the stack until we hit the first open parenthesis **--
@@ -118,7 +118,7 @@ namespace Ixtarex.Sequences
 					}
 
 					//--**Decrease total number of open parenthesis we're aware of **--
-					ParenCount--;
+					parenCount--;
 				}
 				else if ("+-*/!=&|<>".Contains(parser.Peek()))
 				{
@@ -143,7 +143,7 @@ namespace Ixtarex.Sequences
 							Token lastToken = tokenList.ElementAtOrDefault(tokenList.Count - 1);
 							if (lastToken is OperatorToken && ((OperatorToken)lastToken).Type == OperatorType.Decimal)
 							{
-								throw new Ixtarex.Sequences.EvalException(ErrLogicalWithNumerical, parser.Position);
+								throw new EvalException(ErrLogicalWithNumerical, parser.Position);
 
 							}
 						}
@@ -156,7 +156,7 @@ namespace Ixtarex.Sequences
 						//--**Unary operator cannot be after an operator **--
 						if (state == State.UnaryOperator)
 						{
-							throw new Ixtarex.Sequences.EvalException(ErrOperandExpected, parser.Position);
+							throw new EvalException(ErrOperandExpected, parser.Position);
 						}
 
 						if (parser.Peek() == '-')
@@ -176,7 +176,7 @@ namespace Ixtarex.Sequences
 						}
 						else
 						{
-							throw new Ixtarex.Sequences.EvalException(ErrOperandExpected, parser.Position);
+							throw new EvalException(ErrOperandExpected, parser.Position);
 						}
 					}
 				}
@@ -185,7 +185,7 @@ namespace Ixtarex.Sequences
 					//--**Validate state **--
 					if (state == State.Operand)
 					{
-						throw new Ixtarex.Sequences.EvalException(ErrOperatorExpected, parser.Position);
+						throw new EvalException(ErrOperatorExpected, parser.Position);
 					}
 
 					//--**Well Try to parse it all out **--
@@ -201,7 +201,7 @@ namespace Ixtarex.Sequences
 					//--**Validate state **--
 					if (state == State.Operand)
 					{
-						throw new Ixtarex.Sequences.EvalException(ErrOperatorExpected, parser.Position);
+						throw new EvalException(ErrOperatorExpected, parser.Position);
 					}
 
 					//--**First char must be a letter **--
@@ -210,7 +210,7 @@ namespace Ixtarex.Sequences
 						if (parser.Peek() != '_')
 						{
 							string str = string.Format(ErrUnexpectedCharacter, parser.Peek());
-							throw new Ixtarex.Sequences.EvalException(str, parser.Position);
+							throw new EvalException(str, parser.Position);
 						}
 					}
 
@@ -239,13 +239,13 @@ namespace Ixtarex.Sequences
 			//--**Check to make sure we didn't end on an operator or unary **--
 			if (state == State.Operator || state == State.UnaryOperator)
 			{
-				throw new Ixtarex.Sequences.EvalException(ErrOperandExpected, parser.Position);
+				throw new EvalException(ErrOperandExpected, parser.Position);
 			}
 
 			//--**Make sure all the open parenthesis have been matched **--
-			if (ParenCount > 0)
+			if (parenCount > 0)
 			{
-				throw new Ixtarex.Sequences.EvalException(ErrClosingParenExpected, parser.Position);
+				throw new EvalException(ErrClosingParenExpected, parser.Position);
 			}
 
 			//--**Pop anything left in the Stack onto output **--
@@ -269,7 +269,7 @@ namespace Ixtarex.Sequences
 				{
 					if (decimalFound)
 					{
-						throw new Ixtarex.Sequences.EvalException(ErrMultipleDecimalPoints, parser.Position);
+						throw new EvalException(ErrMultipleDecimalPoints, parser.Position);
 					}
 					decimalFound = true;
 				}
@@ -279,7 +279,7 @@ namespace Ixtarex.Sequences
 			string value = parser.Extract(startPos, parser.Position);
 			if (value == ".")
 			{
-				throw new Ixtarex.Sequences.EvalException(ErrInvalidOperand, parser.Position - 1);
+				throw new EvalException(ErrInvalidOperand, parser.Position - 1);
 			}
 
 			//--**Create new decimal token**--
@@ -319,11 +319,11 @@ namespace Ixtarex.Sequences
 			}
 			if (functionStatus == FunctionStatus.UndefinedFunction)
 			{
-				throw new Ixtarex.Sequences.EvalException(String.Format(ErrUndefinedFunction, name), pos);
+				throw new EvalException(String.Format(ErrUndefinedFunction, name), pos);
 			}
 			else if (functionStatus == FunctionStatus.WrongParameterCount)
 			{
-				throw new Ixtarex.Sequences.EvalException(ErrWrongParamCount, pos);
+				throw new EvalException(ErrWrongParamCount, pos);
 			}
 			return result;
 		}
@@ -365,7 +365,7 @@ namespace Ixtarex.Sequences
 			}
 			if (parser.Peek() != ')')
 			{
-				throw new Ixtarex.Sequences.EvalException(ErrClosingParenExpected, parser.Position);
+				throw new EvalException(ErrClosingParenExpected, parser.Position);
 			}
 			parser.MoveAhead();
 			return paramList;
@@ -378,7 +378,7 @@ namespace Ixtarex.Sequences
 				string paramString = parser.Extract(paramStart, parser.Position);
 				return Execute(paramString, null);
 			}
-			catch (Ixtarex.Sequences.EvalException eex)
+			catch (EvalException eex)
 			{
 				//--**The column number is wrong, need to adjust it by the offset of the current substring being processed **--
 				eex.Column += paramStart;
@@ -404,7 +404,7 @@ namespace Ixtarex.Sequences
 			}
 			if (symbolStatus == SymbolStatus.UndefinedSymbol)
 			{
-				throw new Ixtarex.Sequences.EvalException(String.Format(ErrUndefinedSymbol, name), pos);
+				throw new EvalException(String.Format(ErrUndefinedSymbol, name), pos);
 			}
 			return result;
 		}

@@ -74,9 +74,9 @@ namespace Ixtarex.Sequences
             this.RefreshConnections(refreshedConnections);
         }
 
-        public override void Init(IScriptContext init)
+        public override void Init(IScriptContext context)
         {
-            base.Init(init);
+            base.Init(context);
         }
 
         public void RenameParam(string paramName, string newParamName)

@@ -21,14 +21,14 @@ namespace Ixtarex.Sequences
 
         public GetPropertyBlock()
         {
-            instanceName = (InstanceField)"";
-            className = (ClassField)"";
-            propertyName = (PropertyField)"";
+            instanceName = "";
+            className = "";
+            propertyName = "";
 
             InConnection = AddInput("in");
             OutConnection = AddOutput("out");
             ResultConnection = AddResult("value", typeof(object));
-            Changed += PropertyBlock_Changed;
+            Changed += GetPropertyBlock_Changed;
 
             Text = "Get property";
 
@@ -36,11 +36,11 @@ namespace Ixtarex.Sequences
             property = null;
         }
 
-        private void PropertyBlock_Changed(object sender, EventArgs e)
+        private void GetPropertyBlock_Changed(object sender, EventArgs e)
         {
-            Changed -= PropertyBlock_Changed;
+            Changed -= GetPropertyBlock_Changed;
             Init();
-            Changed += PropertyBlock_Changed;
+            Changed += GetPropertyBlock_Changed;
         }
 
         public override void Init()

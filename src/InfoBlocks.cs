@@ -8,7 +8,7 @@ namespace Ixtarex.Sequences
     {
         public CommentBlock()
         {
-            Changed += SectionBlock_Changed;
+            Changed += CommentBlock_Changed;
         }
 
 
@@ -17,11 +17,11 @@ namespace Ixtarex.Sequences
             Text = Comment;
         }
 
-        private void SectionBlock_Changed(object sender, EventArgs e)
+        private void CommentBlock_Changed(object sender, EventArgs e)
         {
-            Changed -= SectionBlock_Changed;
+            Changed -= CommentBlock_Changed;
             Init();
-            Changed += SectionBlock_Changed;
+            Changed += CommentBlock_Changed;
         }
 
         private string comment;

@@ -83,7 +83,7 @@ namespace Ixtarex.Sequences
         private Connection outConnection;
         private Connection resultConnection;
         private Dictionary<Connection, object> methodDefaultValues;
-        private int numParametersMethodCalled;
+        private int methodArgumentCount;
         private Dictionary<Connection, Connection> eventOutResultConn;
 
         private object instance;
@@ -139,7 +139,7 @@ namespace Ixtarex.Sequences
 
             //create connections for the method parameters so the user can supply input values and receive outputs.
 
-            Dictionary<Connection, Connection> eventOutResultP = new Dictionary<Connection,Connection>();
+            Dictionary<Connection, Connection> eventOutResults = new Dictionary<Connection,Connection>();
 
             if (method != null)
             {
@@ -160,7 +160,7 @@ namespace Ixtarex.Sequences
                         {
                             Type resultType = genericArgs[0];
                             Connection resultConn = new Connection(parameter.Name + "_" + resultType.Name, this, ConnectionType.Result, resultType);
-                            eventOutResultP.Add(conn, resultConn);
+                            eventOutResults.Add(conn, resultConn);
                             connections.Add(resultConn);
                         }
                         else if (genericArgs.Length > 1)
@@ -189,7 +189,7 @@ namespace Ixtarex.Sequences
             //fill the names of the events blocks for both their function connections and their parameters
             eventOutResultConn = new Dictionary<Connection, Connection>();
             //try to match the event out with it's respective parameter to be able to get the parameter value
-            foreach (var pair in eventOutResultP)
+            foreach (var pair in eventOutResults)
             {
                 var conn = Connections.FirstOrDefault(c => c.Name == pair.Key.Name);
                 Connection resultConn = null;
@@ -201,7 +201,7 @@ namespace Ixtarex.Sequences
             }
 
             parameterConnections = Connections.Where(c => c.Type == ConnectionType.Parameter);
-            numParametersMethodCalled = parameterConnections.Count() + Connections.Where(c => c.Type == ConnectionType.EventOutput).Count();
+            methodArgumentCount = parameterConnections.Count() + Connections.Where(c => c.Type == ConnectionType.EventOutput).Count();
         }
 
         /// <summary>
@@ -344,7 +344,7 @@ namespace Ixtarex.Sequences
         /// </summary>
         public override RunResult Run(Connection input, IScriptContext context)
         {
-            object[] inValues = new object[numParametersMethodCalled];
+            object[] inValues = new object[methodArgumentCount];
             ParameterInfo[] methodParameters = method.GetParameters();
 
             foreach (var conn in parameterConnections)
@@ -381,10 +381,10 @@ namespace Ixtarex.Sequences
                 }
             }
 
-            var inst = method.Invoke(instance, inValues);
+            var result = method.Invoke(instance, inValues);
             if (resultConnection != null)
             {
-                resultConnection.SetValue(inst, context);
+                resultConnection.SetValue(result, context);
             }
             return new RunResult(outConnection, true, false);
         }

@@ -254,7 +254,7 @@ namespace Ixtarex.Sequences
 
         public event EventHandler Changed;
 
-        #endregion.
+        #endregion
 
         #endregion
 

@@ -35,8 +35,8 @@ namespace Ixtarex.Sequences
                 staticPropertiesCache.Add(GetType(), propertyList);
                 foreach (PropertyInfo info in GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
-                    BlockPropertyAttribute[] atrs = (BlockPropertyAttribute[])info.GetCustomAttributes(typeof(BlockPropertyAttribute), true);
-                    if (atrs.Length > 0)
+                    BlockPropertyAttribute[] attributes = (BlockPropertyAttribute[])info.GetCustomAttributes(typeof(BlockPropertyAttribute), true);
+                    if (attributes.Length > 0)
                     {
                         propertyList.Add(info);
                     }

@@ -103,10 +103,10 @@ namespace Ixtarex.Sequences
         {
             sequence = new Sequence(FilePath);
 
-            XAttribute defaultDmn = document.Element("Sequence").Attribute("DefaultDomain");
-            if (defaultDmn != null)
+            XAttribute defaultDomain = document.Element("Sequence").Attribute("DefaultDomain");
+            if (defaultDomain != null)
             {
-                sequence.DefaultDomain = defaultDmn.Value;
+                sequence.DefaultDomain = defaultDomain.Value;
             }
 
             IEnumerable<XElement> blocksElementsEnum = document.Element("Sequence").Element("Blocks").Elements();
@@ -208,11 +208,11 @@ namespace Ixtarex.Sequences
                     Sequence subSequence = loader.FromXml(document, context, statePrefix, loadStyles);
 
                     // Prepare sub state machine blocks
-                    foreach (EventBlock evb in subSequence.Blocks.OfType<EventBlock>())
+                    foreach (EventBlock eventBlock in subSequence.Blocks.OfType<EventBlock>())
                     {
-                        if (evb.StatesList.Count > 0)
+                        if (eventBlock.StatesList.Count > 0)
                         {
-                            evb.States = string.Join(",", evb.StatesList.Select(name => statePrefix + "." + name).ToArray());
+                            eventBlock.States = string.Join(",", eventBlock.StatesList.Select(name => statePrefix + "." + name).ToArray());
                         }
                     }
 
@@ -222,10 +222,10 @@ namespace Ixtarex.Sequences
                             change.State = statePrefix + "." + change.State;
                     }
 
-                    foreach (StateBlock state2 in subSequence.Blocks.OfType<StateBlock>())
+                    foreach (StateBlock stateBlock in subSequence.Blocks.OfType<StateBlock>())
                     {
-                        if (state2.State != "")
-                            state2.State = statePrefix + "." + state2.State;
+                        if (stateBlock.State != "")
+                            stateBlock.State = statePrefix + "." + stateBlock.State;
                     }
 
                     EventBlock entryBlock = subSequence.Blocks.OfType<EventBlock>().FirstOrDefault(b => b.Text == "SequenceStart");
@@ -263,8 +263,8 @@ namespace Ixtarex.Sequences
                 state = masterState;
             }
 
-            var sameBeginning = eventBlocksList.FirstOrDefault(e => e.StatesList.Count > 0 && e.StatesList.Contains(stateName));
-            if (sameBeginning != null)
+            var existingEventBlock = eventBlocksList.FirstOrDefault(e => e.StatesList.Count > 0 && e.StatesList.Contains(stateName));
+            if (existingEventBlock != null)
             {
                 return;
             }
@@ -285,7 +285,7 @@ namespace Ixtarex.Sequences
             eventBlock.Init();
             eventBlock.Init(context);
 
-            bool createdExit = false;
+            bool createdEnter = false;
             Connection leftConnection = eventBlock.OutConnection;
 
             EventBlock changeEventBlock = new EventBlock();
@@ -301,9 +301,9 @@ namespace Ixtarex.Sequences
             foreach (Link link in state.OutConnection.Links)
             {
                 // If first, insert onenter event block
-                if (!createdExit)
+                if (!createdEnter)
                 {
-                    createdExit = true;
+                    createdEnter = true;
                     sequence.AddBlock(eventBlock);
                     eventBlocksList.Add(eventBlock);
                 }
@@ -561,10 +561,9 @@ namespace Ixtarex.Sequences
 
         private Dictionary<string, string> GetElementInitList(XElement element)
         {
-            IEnumerable<NameValuePair<string, string>> attrs = element.Attributes().Select(a => new NameValuePair<string, string>(a.Name.LocalName, a.Value));
-            IEnumerable<NameValuePair<string, string>> elms = element.Elements().Select(e => new NameValuePair<string, string>(e.Name.LocalName, e.Value));
-            Dictionary<string, string> dic = attrs.Concat(elms).ToDictionary(e => e.Name, e => e.Value);
-            return dic;
+            IEnumerable<NameValuePair<string, string>> attributes = element.Attributes().Select(a => new NameValuePair<string, string>(a.Name.LocalName, a.Value));
+            IEnumerable<NameValuePair<string, string>> elements = element.Elements().Select(e => new NameValuePair<string, string>(e.Name.LocalName, e.Value));
+            return attributes.Concat(elements).ToDictionary(e => e.Name, e => e.Value);
         }
 
         private string GetBlockId(Block block)
@@ -593,14 +592,14 @@ namespace Ixtarex.Sequences
 
         private string GetComparableBlockId(Block block)
         {
-            string id = GetBlockId(block);
+            GetBlockId(block);
             string[] splittedId = block.SerialHints.Id.Split('.');
             return splittedId[0].PadLeft(6, '0') + splittedId[1].PadLeft(6, '0');
         }
 
         private string GetComparableLinkId(Link link)
         {
-            string id = GetLinkId(link);
+            GetLinkId(link);
             string[] splittedId = link.SerialHints.Id.Split('.');
             return splittedId[0].PadLeft(6, '0') + splittedId[1].PadLeft(6, '0');
         }

@@ -54,8 +54,8 @@ namespace Ixtarex.Sequences
         {
             this.propertyInfo = propertyInfo;
             this.instance = instance;
-            BlockPropertyAttribute[] att = (BlockPropertyAttribute[])propertyInfo.GetCustomAttributes(typeof(BlockPropertyAttribute), true);
-            Name = att[0].Name ?? propertyInfo.Name;
+            BlockPropertyAttribute[] attributes = (BlockPropertyAttribute[])propertyInfo.GetCustomAttributes(typeof(BlockPropertyAttribute), true);
+            Name = attributes[0].Name ?? propertyInfo.Name;
             PropertyType = propertyInfo.PropertyType;
         }
 

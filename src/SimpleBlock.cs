@@ -280,8 +280,8 @@ namespace Ixtarex.Sequences
             }
 
             this.ReturnType = this.Entrypoints.Values.First().ReturnType;
-            bool invalidReturnType = this.Entrypoints.Values.All(m => m.ReturnType == ReturnType);
-            if (!invalidReturnType)
+            bool sameReturnType = this.Entrypoints.Values.All(m => m.ReturnType == ReturnType);
+            if (!sameReturnType)
             {
                 throw new SequenceException (string.Format ("All entry points must have same return type in class block '{0}'", type.Name));
             }
@@ -316,11 +316,11 @@ namespace Ixtarex.Sequences
 
             foreach (var property in properties)
             {
-                BlockParameterAttribute parameterAttrib = (BlockParameterAttribute)property.GetCustomAttributes (typeof(BlockParameterAttribute), true)
+                BlockParameterAttribute parameterAttrib = property.GetCustomAttributes (typeof(BlockParameterAttribute), true)
                     .OfType<BlockParameterAttribute> ()
                     .FirstOrDefault ();
 
-                BlockResultAttribute resultAttrib = (BlockResultAttribute)property.GetCustomAttributes (typeof(BlockResultAttribute), true)
+                BlockResultAttribute resultAttrib = property.GetCustomAttributes (typeof(BlockResultAttribute), true)
                     .OfType<BlockResultAttribute> ()
                     .FirstOrDefault ();
 

@@ -57,9 +57,7 @@ namespace Ixtarex.Sequences
 
         public Token CreateToken()
         {
-            Token t = (Token)Activator.CreateInstance(TokenType);
-
-            return t;
+            return (Token)Activator.CreateInstance(TokenType);
         }
 
         public static TokenFactory FromType(Type type)
