@@ -60,7 +60,7 @@ namespace Ixtarex.Sequences
 
         public override RunResult Run(Connection input, IScriptContext context)
         {
-            if (obj == null)
+            if (obj == null || property == null)
             {
                 ResolveProperty(context);
             }

@@ -23,7 +23,7 @@ namespace Ixtarex.Sequences
             eventBlocks = new List<Block>();
 
             DefaultDomain = "Script";
-            DebugContext = null;
+            DebugContext = string.IsNullOrEmpty(filePath) ? null : SequenceDebugContext.CreateContext(filePath);
         }
 
         public void Dispose()

@@ -118,7 +118,7 @@ namespace Ixtarex.Sequences
 
         protected SequenceProperty<T> AddProperty<T>(string name, bool createConnection = true)
         {
-            Connection connection = AddParameter(name, typeof(T));
+            Connection connection = createConnection ? AddParameter(name, typeof(T)) : null;
             SequenceProperty<T> property = new SequenceProperty<T>(name, connection);
             properties.Add(property);
             OnChanged();
@@ -135,7 +135,7 @@ namespace Ixtarex.Sequences
 
         protected SequenceProperty AddProperty(Type type, string name, bool createConnection = true)
         {
-            Connection connection = AddParameter(name, type);
+            Connection connection = createConnection ? AddParameter(name, type) : null;
             SequenceProperty property = new SequenceProperty(type, name, connection);
             properties.Add(property);
             OnChanged();

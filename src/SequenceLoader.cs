@@ -205,7 +205,7 @@ namespace Ixtarex.Sequences
                     loader.LoadStyles = loadStyles;
                     loader.FilePath = relPath;
                     XDocument document = XDocument.Load(reader, LoadOptions.SetLineInfo);
-                    Sequence subSequence = loader.FromXml(document, context, statePrefix, loadStyles);
+                    Sequence subSequence = loader.FromXml(document, context, statePrefix, loadStyles: loadStyles);
 
                     // Prepare sub state machine blocks
                     foreach (EventBlock eventBlock in subSequence.Blocks.OfType<EventBlock>())

@@ -14,7 +14,7 @@ namespace Ixtarex.Sequences
 			return result;
 		}
 
-		public static float ParseInt(string str, int defaultValue)
+		public static int ParseInt(string str, int defaultValue)
 		{
 			int result;
 			return int.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out result) ? result : defaultValue;

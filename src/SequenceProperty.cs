@@ -134,6 +134,7 @@ namespace Ixtarex.Sequences
         public static bool CanParse(Type type)
         {
             return type == typeof(string) ||
+                   type == typeof(string[]) ||
                    type == typeof(int) ||
                    type == typeof(float) ||
                    type == typeof(bool) ||

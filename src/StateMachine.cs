@@ -101,21 +101,26 @@ namespace Ixtarex.Sequences
 
                 string previousState = state;
 
-                OnChangingState(previousState, newState);
-
-                if (!String.IsNullOrEmpty(previousState))
+                try
                 {
-                    OnExitState(previousState, newState);
+                    OnChangingState(previousState, newState);
+
+                    if (!String.IsNullOrEmpty(previousState))
+                    {
+                        OnExitState(previousState, newState);
+                    }
+
+                    state = newState;
+
+                    if (!String.IsNullOrEmpty(newState))
+                    {
+                        OnEnterState(previousState, newState);
+                    }
                 }
-
-                state = newState;
-
-                if (!String.IsNullOrEmpty(newState))
+                finally
                 {
-                    OnEnterState(previousState, newState);
-                }		
-                
-                isChangingState = false;
+                    isChangingState = false;
+                }
 
                 if (SequenceStart != null)
                 {

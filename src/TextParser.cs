@@ -30,7 +30,7 @@ namespace Ixtarex.Sequences
 		/// </summary>
 		public void MovePastWhitespace()
 		{
-			while(!EndOfText && text[seek] == ' ')
+			while(!EndOfText && Char.IsWhiteSpace(text[seek]))
 				seek++;
 		}
 		

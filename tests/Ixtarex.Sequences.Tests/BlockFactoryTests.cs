@@ -100,6 +100,15 @@ namespace Ixtarex.Sequences.Tests
         }
     }
 
+    public class UnconnectedPropertiesBlock : ActionBlock
+    {
+        public UnconnectedPropertiesBlock()
+        {
+            AddProperty<int>("level", false);
+            AddProperty(typeof(string), "tag", false);
+        }
+    }
+
     public class BlockFactoryTests
     {
         [Fact]
@@ -156,6 +165,15 @@ namespace Ixtarex.Sequences.Tests
 
             Assert.Equal(new[] { "Even", "Odd" }, parity.Connections.Where(c => c.Type == ConnectionType.Output).Select(c => c.Name));
             Assert.Equal("Odd", parity.Run(parity.GetConnection("Check"), component).NextConnection.Name);
+        }
+
+        [Fact]
+        public void PropertiesMadeWithoutAConnectionHaveNone()
+        {
+            UnconnectedPropertiesBlock block = new UnconnectedPropertiesBlock();
+
+            Assert.DoesNotContain(block.Connections, c => c.Type == ConnectionType.Parameter);
+            Assert.All(block.Properties, p => Assert.False(p.CanConnect));
         }
 
         [Theory]

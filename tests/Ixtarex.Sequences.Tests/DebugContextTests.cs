@@ -22,6 +22,11 @@ namespace Ixtarex.Sequences.Tests
             first.RemoveRef();
             Assert.False(SequenceDebugContext.SequenceDebugContextDict.ContainsKey("debug/c.xml"));
             SequenceDebugContext.SequenceDebugContextDict["debug/b.xml"].RemoveRef();
+
+            Sequence sequence = new Sequence("debug/d.xml");
+            Assert.Same(sequence.DebugContext, SequenceDebugContext.SequenceDebugContextDict["debug/d.xml"]);
+            sequence.Dispose();
+            Assert.False(SequenceDebugContext.SequenceDebugContextDict.ContainsKey("debug/d.xml"));
         }
 
         [Fact]

@@ -76,6 +76,7 @@ namespace Ixtarex.Sequences.Tests
 
             Assert.Equal(17f, eval.Execute("1 + mul(a + 1, (2)) * 2", null));
             Assert.Equal(true, eval.Execute("mul (2, 3) > a", null));
+            Assert.Equal(6f, eval.Execute("mul\t(2, 3)", null));
             Assert.Equal("Wrong number of function parameters (column 5)", Assert.Throws<EvalException>(() => eval.Execute("a + mul(1)", null)).Message);
         }
 

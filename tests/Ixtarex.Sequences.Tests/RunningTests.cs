@@ -177,6 +177,7 @@ namespace Ixtarex.Sequences.Tests
             PropertyBlock noProperty = new PropertyBlock { ClassName = "Ixtarex.Sequences.Tests.Door", PropertyName = "Depth" };
             Assert.StartsWith("Property", Assert.Throws<SequenceException>(() => noProperty.Init(component)).Message);
             GetPropertyBlock getMissing = new GetPropertyBlock { ClassName = "Ixtarex.Sequences.Tests.Door", PropertyName = "Depth" };
+            getMissing.Init(component);
             Assert.Throws<SequenceException>(() => getMissing.Run(getMissing.InConnection, component));
             SetPropertyBlock setMissing = new SetPropertyBlock { ClassName = "Ixtarex.Sequences.Tests.Door", PropertyName = "Width" };
             Assert.Throws<SequenceException>(() => setMissing.Run(setMissing.InConnection, bare));

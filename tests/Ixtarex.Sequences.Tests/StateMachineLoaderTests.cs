@@ -83,11 +83,13 @@ namespace Ixtarex.Sequences.Tests
         public void SubStateMachineBlocksArePrefixedAndLoseTheirEntry()
         {
             Write("door.xml",
-                "<State Id='1' State='Entry' /><State Id='2' State='Opening' /><State Id='3' State='Open' />",
+                "<State Id='1' State='Entry' /><State Id='2' State='Opening' /><State Id='3' State='Open' /><Comment Id='4' Comment='note' />",
                 "<Link Source='1.out' Target='2.in' /><Link Source='2.out' Target='3.in' />");
             SubStateMachineBlock door = new SubStateMachineBlock { State = "Door", SubStateMachine = "door.xml" };
 
-            SequenceFragment fragment = SequenceLoader.CreateSubStateMachineBlocks(door, Path.Combine(folder, "main.xml"), false, null, "House");
+            SequenceFragment fragment = SequenceLoader.CreateSubStateMachineBlocks(door, Path.Combine(folder, "main.xml"), true, null, "House");
+
+            Assert.Single(fragment.Blocks.OfType<CommentBlock>());
 
             Assert.Equal(new[] { "House.Door.Entry", "House.Door.Open", "House.Door.Opening" }, fragment.Blocks.OfType<StateBlock>().Select(s => s.State).OrderBy(s => s));
             Assert.Equal(new[] { "House.Door.Open" }, fragment.Blocks.OfType<ChangeStateBlock>().Select(c => c.State));

@@ -37,9 +37,11 @@ namespace Ixtarex.Sequences.Tests
         public void ChangeStateInsideAChangeStateThrows()
         {
             StateMachine machine = new StateMachine();
-            machine.EnterState += (s, e) => machine.ChangeState("Other");
+            machine.EnterState += (s, e) => { if (e.NewState == "Idle") machine.ChangeState("Other"); };
 
             Assert.Throws<SequenceException>(() => machine.ChangeState("Idle"));
+            machine.ChangeState("Walk");
+            Assert.Equal("Walk", machine.State);
         }
     }
 }

@@ -23,6 +23,7 @@ namespace Ixtarex.Sequences.Tests
             Assert.Null(SequenceProperty.ParseAs(typeof(double), "1"));
 
             Assert.True(SequenceProperty.CanParse(typeof(EventField)));
+            Assert.True(SequenceProperty.CanParse(typeof(string[])));
             Assert.True(SequenceProperty.CanParse(typeof(VariableContext)));
             Assert.False(SequenceProperty.CanParse(typeof(double)));
         }
@@ -65,8 +66,10 @@ namespace Ixtarex.Sequences.Tests
         {
             Assert.Equal(1.5f, SequenceLoaderHelper.ParseFloat("1.5", 0f));
             Assert.Equal(-2f, SequenceLoaderHelper.ParseFloat("x", -2f));
-            Assert.Equal(7f, SequenceLoaderHelper.ParseInt("7", 0));
-            Assert.Equal(3f, SequenceLoaderHelper.ParseInt("7.5", 3));
+            Assert.Equal(7, SequenceLoaderHelper.ParseInt("7", 0));
+            Assert.Equal(3, SequenceLoaderHelper.ParseInt("7.5", 3));
+            int large = SequenceLoaderHelper.ParseInt("16777217", 0);
+            Assert.Equal(16777217, large);
         }
     }
 }
